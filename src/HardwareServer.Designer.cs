@@ -12,7 +12,6 @@ using Microsoft.Owin.Hosting;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using Newtonsoft.Json;
-using PIEHidDotNet;
 using Serilog;
 using Serilog.Core;
 
@@ -264,7 +263,7 @@ namespace GaldeLio.HardwareServiceCore5
                 return HardwareReturnCodeEnum.DeviceNotAvailable;
             }
 
-            Line theLine = theDevice.Lines.Where(l => l.Index == lineIndex).FirstOrDefault();
+            Line theLine = theDevice.Lines.Where(l => l.DeviceLineIndex == lineIndex).FirstOrDefault();
             if (theLine is null)
             {
                 return HardwareReturnCodeEnum.LineNotAvailable;
@@ -346,7 +345,7 @@ namespace GaldeLio.HardwareServiceCore5
                 return HardwareLineStateEnum.Invalid;
             }
 
-            Line theLine = theDevice.Lines.Where(l => l.Index == lineIndex).FirstOrDefault();
+            Line theLine = theDevice.Lines.Where(l => l.DeviceLineIndex == lineIndex).FirstOrDefault();
             if (theLine is null)
             {
                 return HardwareLineStateEnum.Invalid;

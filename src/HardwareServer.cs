@@ -330,6 +330,7 @@ namespace GaldeLio.HardwareServiceCore5
    {
     text = "Advantech DAQNavi is available";
     ___BRDebug.Append(ref text, DebugMode.Normal, DebugIndent.None);
+    mDaqEnabled = true;
     DeviceBase[] devices = mConfig.Devices.ToArray();
     DaqNaviDevices.InitialiseDevices(ref devices);
    }
