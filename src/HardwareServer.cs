@@ -433,10 +433,10 @@ namespace GaldeLio.HardwareServiceCore5
   /// </summary>
   private void CheckClientsAlive()
   {
-   // Clients timed out here are added to the ones already flagged by a failed send; a client found
-   // both ways can appear twice.
+   // Clients timed out here are added to the ones already flagged by a failed send, unless already
+   // flagged, so that each is handled once.
    mBadClients.AddRange((from c in mClients
-                         where (c != null) && (DateTime.Compare(c.LastCommunicationTime.AddMinutes(2.5), DateAndTime.Now) < 0)
+                         where (c != null) && (DateTime.Compare(c.LastCommunicationTime.AddMinutes(2.5), DateAndTime.Now) < 0) && !mBadClients.Contains(c)
                          select c));
    var enumerator2 = mBadClients.GetEnumerator();
    try
