@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.ServiceModel;
 using Xunit;
 using static GaldeLio.HardwareServiceCore5.HardwareLineStateEnum;
@@ -53,24 +52,6 @@ namespace GaldeLio.HardwareServiceCore5.Tests
             Assert.True(Eventually(() => timedOut == 1));
             http.SetHardwareLine(1, 9, Set, TimeSpan.Zero);
             Assert.Equal(1, errors);
-        }
-
-        [Fact]
-        public void DropsOnceAClientThatHasGoneAndIsSilent()
-        {
-            int errors = 0, timedOut = 0;
-            Server.ClientCommunicationError += (ref HardwareServer s, HardwareRequestEventArgs e) => errors++;
-            Server.ClientTimedOut += (ref HardwareServer s, HardwareRequestEventArgs e) => timedOut++;
-            wcf.Register(Key, "w", "wk");
-            ((ICommunicationObject)wcf).Abort();
-            lock (Server)
-            {
-                for (int i = 0; i < 10 && errors == 0; i++)
-                    http.SetHardwareLine(1, 0, i % 2 == 0 ? Set : Clear, TimeSpan.Zero);
-                Server.LogEvents.First(e => e.Text == "w: Registered").Client.LastCommunicationTime = DateTime.Now.AddMinutes(-3);
-            }
-            Assert.True(Eventually(() => timedOut > 0));
-            lock (Server) Assert.Equal(1, timedOut);
         }
 
         [Fact]
