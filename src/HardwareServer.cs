@@ -22,107 +22,107 @@ namespace GaldeLio.HardwareServiceCore5
    if ((mPatchBay != null) && (mPatchBay.Links.Count != 0) && (newEvents != null) && (newEvents.Count != 0))
    {
     var HardwareEvents = new List<HardwareEvent>();
-    foreach (PatchBayLink ne in mPatchBay.Links)
+    foreach (PatchBayLink link in mPatchBay.Links)
     {
      foreach (HardwareEvent ev in newEvents)
      {
       bool found = false;
-      var linkeDevice = default(DeviceBase);
-      var linkeDevice2 = default(DeviceBase);
-      var linkedLineIndex = -1;
-      var linkedLine = default(Line);
-      var linkedLine2Index = -1;
-      var linkedLine2 = default(Line);
+      var sourceDevice = default(DeviceBase);
+      var targetDevice = default(DeviceBase);
+      var sourceLineIndex = -1;
+      var sourceLine = default(Line);
+      var targetLineIndex = -1;
+      var targetLine = default(Line);
       // A two-way link is matched from its second end first; if this event is on line 2, line 1
       // becomes the target, and the device-1 check below is then skipped.
-      if ((ne.Direction == PatchBayLink.DirectionEnum.TwoWay) && (ne.Device2Reference == ev.ServiceDeviceIndex) && (ne.Line2Reference == ev.DeviceLineIndex))
+      if ((link.Direction == PatchBayLink.DirectionEnum.TwoWay) && (link.Device2Reference == ev.ServiceDeviceIndex) && (link.Line2Reference == ev.DeviceLineIndex))
       {
-       linkeDevice = (from d in mConfig.Devices
-                      where (d != null) && (d.Index == ne.Device2Reference)
-                      select d).FirstOrDefault<DeviceBase>();
-       linkeDevice2 = (from d in mConfig.Devices
-                       where (d != null) && (d.Index == ne.Device1Reference)
+       sourceDevice = (from d in mConfig.Devices
+                       where (d != null) && (d.Index == link.Device2Reference)
                        select d).FirstOrDefault<DeviceBase>();
-       linkedLineIndex = ne.Line2Reference;
-       linkedLine2Index = ne.Line1Reference;
+       targetDevice = (from d in mConfig.Devices
+                       where (d != null) && (d.Index == link.Device1Reference)
+                       select d).FirstOrDefault<DeviceBase>();
+       sourceLineIndex = link.Line2Reference;
+       targetLineIndex = link.Line1Reference;
        found = true;
       }
       // This matches the first end of any link, one-way or two-way, and the change is driven from
       // line 1 to line 2.
-      if (((!found) && (ne.Device1Reference == ev.ServiceDeviceIndex)) && (ne.Line1Reference == ev.DeviceLineIndex))
+      if (((!found) && (link.Device1Reference == ev.ServiceDeviceIndex)) && (link.Line1Reference == ev.DeviceLineIndex))
       {
-       linkeDevice = (from d in mConfig.Devices
-                      where (d != null) && (d.Index == ne.Device1Reference)
-                      select d).FirstOrDefault<DeviceBase>();
-       linkeDevice2 = (from d in mConfig.Devices
-                       where (d != null) && (d.Index == ne.Device2Reference)
+       sourceDevice = (from d in mConfig.Devices
+                       where (d != null) && (d.Index == link.Device1Reference)
                        select d).FirstOrDefault<DeviceBase>();
-       linkedLineIndex = ne.Line1Reference;
-       linkedLine2Index = ne.Line2Reference;
+       targetDevice = (from d in mConfig.Devices
+                       where (d != null) && (d.Index == link.Device2Reference)
+                       select d).FirstOrDefault<DeviceBase>();
+       sourceLineIndex = link.Line1Reference;
+       targetLineIndex = link.Line2Reference;
        found = true;
       }
       // A link naming a device or line that is not in the configuration is skipped silently for
       // this event.
-      if ((found && (linkeDevice != null)) && (linkeDevice2 != null))
+      if ((found && (sourceDevice != null)) && (targetDevice != null))
       {
-       linkedLine = (from l in linkeDevice.Lines
-                     where l.DeviceLineIndex == linkedLineIndex
+       sourceLine = (from l in sourceDevice.Lines
+                     where l.DeviceLineIndex == sourceLineIndex
                      select l).FirstOrDefault<Line>();
-       linkedLine2 = (from l in linkeDevice2.Lines
-                      where l.DeviceLineIndex == linkedLine2Index
-                      select l).FirstOrDefault<Line>();
-       if ((linkedLine != null) && (linkedLine2 != null))
+       targetLine = (from l in targetDevice.Lines
+                     where l.DeviceLineIndex == targetLineIndex
+                     select l).FirstOrDefault<Line>();
+       if ((sourceLine != null) && (targetLine != null))
        {
         // A constrained link fires only while its activation line is Set; a missing activation
         // device or line counts as not Set.
-        if (ne.ActivationType == PatchBayLink.ActivationTypeEnum.Constrained)
+        if (link.ActivationType == PatchBayLink.ActivationTypeEnum.Constrained)
         {
          DeviceBase deviceOnCondition = (from d in mConfig.Devices
-                                         where (d != null) && (d.Index == ne.ActivationDevice)
+                                         where (d != null) && (d.Index == link.ActivationDevice)
                                          select d).FirstOrDefault<DeviceBase>();
          if (deviceOnCondition == null)
          {
           continue;
          }
          Line lineOnCondition = (from l in deviceOnCondition.Lines
-                                 where l.DeviceLineIndex == ne.ActivationLine
+                                 where l.DeviceLineIndex == link.ActivationLine
                                  select l).FirstOrDefault<Line>();
          if ((lineOnCondition == null) || (lineOnCondition.State != HardwareLineStateEnum.Set))
          {
           continue;
          }
         }
-        switch (ne.Direction)
+        switch (link.Direction)
         {
          case PatchBayLink.DirectionEnum.OneWay:
          case PatchBayLink.DirectionEnum.TwoWay:
           // Only a change that ChangeLineState reports as made is logged and queued, so repeating
           // a state already held produces no event and stops the recursion.
-          if (linkeDevice2.ChangeLineState(ref linkedLine2, ev.IsOn, ev.IsOn ? HardwareLineStateEnum.Set : HardwareLineStateEnum.Clear))
+          if (targetDevice.ChangeLineState(ref targetLine, ev.IsOn, ev.IsOn ? HardwareLineStateEnum.Set : HardwareLineStateEnum.Clear))
           {
-           string txt = string.Format("Patching \"{0}\" line {1} to \"{2}\" line {3}", linkeDevice.Description, linkedLine.Description, linkeDevice2.Description, linkedLine2.Description);
-           ___BRDebug.Append(ref txt, DebugMode.Normal, DebugIndent.None);
-           HardwareEvents.Add(new HardwareEvent(ref linkeDevice2, ref linkedLine2, ref mServerInfo));
+           string text = string.Format("Patching \"{0}\" line {1} to \"{2}\" line {3}", sourceDevice.Description, sourceLine.Description, targetDevice.Description, targetLine.Description);
+           ___BRDebug.Append(ref text, DebugMode.Normal, DebugIndent.None);
+           HardwareEvents.Add(new HardwareEvent(ref targetDevice, ref targetLine, ref mServerInfo));
           }
           continue;
          // A pulse link reacts only while the source line is on or was just flashed; clearing the
          // source never clears the target.
          case PatchBayLink.DirectionEnum.OneWayPulse:
-          switch (linkedLine.State)
+          switch (sourceLine.State)
           {
            case HardwareLineStateEnum.Flash:
            case HardwareLineStateEnum.Pulse:
            case HardwareLineStateEnum.Set:
-            if (ev.NewState == HardwareLineStateEnum.Flash || linkedLine.IsOn)
+            if (ev.NewState == HardwareLineStateEnum.Flash || sourceLine.IsOn)
             {
              // The pulse end is set before the state change so the target line always carries a
              // one-second deadline when it enters Pulse.
-             linkedLine2.PulseEnd = DateAndTime.Now.AddSeconds(1.0);
-             if (linkeDevice2.ChangeLineState(ref linkedLine2, true, HardwareLineStateEnum.Pulse))
+             targetLine.PulseEnd = DateAndTime.Now.AddSeconds(1.0);
+             if (targetDevice.ChangeLineState(ref targetLine, true, HardwareLineStateEnum.Pulse))
              {
-              string txt2 = string.Format("Patching \"{0}\" line {1} to \"{2}\" line {3}", linkeDevice.Description, linkedLine.Description, linkeDevice2.Description, linkedLine2.Description);
-              ___BRDebug.Append(ref txt2, DebugMode.Normal, DebugIndent.None);
-              HardwareEvents.Add(new HardwareEvent(ref linkeDevice2, ref linkedLine2, ref mServerInfo));
+              string text = string.Format("Patching \"{0}\" line {1} to \"{2}\" line {3}", sourceDevice.Description, sourceLine.Description, targetDevice.Description, targetLine.Description);
+              ___BRDebug.Append(ref text, DebugMode.Normal, DebugIndent.None);
+              HardwareEvents.Add(new HardwareEvent(ref targetDevice, ref targetLine, ref mServerInfo));
              }
             }
             break;
@@ -131,16 +131,16 @@ namespace GaldeLio.HardwareServiceCore5
          // A toggle link flips the target on each qualifying source event: Clear becomes Set, and
          // Set, Pulse or Flash become Clear.
          case PatchBayLink.DirectionEnum.OneWayToggle:
-          switch (linkedLine.State)
+          switch (sourceLine.State)
           {
            case HardwareLineStateEnum.Flash:
            case HardwareLineStateEnum.Pulse:
            case HardwareLineStateEnum.Set:
-            if (ev.NewState == HardwareLineStateEnum.Flash || linkedLine.IsOn)
+            if (ev.NewState == HardwareLineStateEnum.Flash || sourceLine.IsOn)
             {
              var newState = HardwareLineStateEnum.Clear;
              var isOn = false;
-             switch (linkedLine2.State)
+             switch (targetLine.State)
              {
               case HardwareLineStateEnum.Flash:
                newState = HardwareLineStateEnum.Clear;
@@ -159,11 +159,11 @@ namespace GaldeLio.HardwareServiceCore5
                isOn = true;
                break;
              }
-             if (linkeDevice2.ChangeLineState(ref linkedLine2, isOn, newState))
+             if (targetDevice.ChangeLineState(ref targetLine, isOn, newState))
              {
-              string txt3 = string.Format("Patching \"{0}\" line {1} to \"{2}\" line {3}", linkeDevice.Description, linkedLine.Description, linkeDevice2.Description, linkedLine2.Description);
-              ___BRDebug.Append(ref txt3, DebugMode.Normal, DebugIndent.None);
-              HardwareEvents.Add(new HardwareEvent(ref linkeDevice2, ref linkedLine2, ref mServerInfo));
+              string text = string.Format("Patching \"{0}\" line {1} to \"{2}\" line {3}", sourceDevice.Description, sourceLine.Description, targetDevice.Description, targetLine.Description);
+              ___BRDebug.Append(ref text, DebugMode.Normal, DebugIndent.None);
+              HardwareEvents.Add(new HardwareEvent(ref targetDevice, ref targetLine, ref mServerInfo));
              }
             }
             break;
