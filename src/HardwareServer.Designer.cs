@@ -17,7 +17,7 @@ using Serilog.Core;
 
 namespace GaldeLio.HardwareServiceCore5
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, AutomaticSessionShutdown = true, ConcurrencyMode = ConcurrencyMode.Reentrant, IncludeExceptionDetailInFaults = true, MaxItemsInObjectGraph = 2147483647)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, AutomaticSessionShutdown = true, ConcurrencyMode = ConcurrencyMode.Reentrant, IncludeExceptionDetailInFaults = true, MaxItemsInObjectGraph = int.MaxValue)]
     public sealed partial class HardwareServer : IHardwareServer, IDisposable
     {
         List<ClientConnectionInfo> _srClients = new List<ClientConnectionInfo>();

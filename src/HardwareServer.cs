@@ -436,7 +436,7 @@ namespace GaldeLio.HardwareServiceCore5
    // Clients timed out here are added to the ones already flagged by a failed send, unless already
    // flagged, so that each is handled once.
    mBadClients.AddRange((from c in mClients
-                         where (c != null) && (DateTime.Compare(c.LastCommunicationTime.AddMinutes(2.5), DateAndTime.Now) < 0) && !mBadClients.Contains(c)
+                         where (c != null) && (DateTime.Compare(c.LastCommunicationTime.AddMinutes(ClientExpiryTimeoutMins), DateAndTime.Now) < 0) && !mBadClients.Contains(c)
                          select c));
    var enumerator2 = mBadClients.GetEnumerator();
    try
@@ -518,7 +518,7 @@ namespace GaldeLio.HardwareServiceCore5
    // The list is materialized before removing so _srClients is not changed while it is being
    // enumerated.
    var enumerable2 = (from client in _srClients
-                      where DateTime.Compare(client.LastCommunicationTime.AddMinutes(2.5), DateAndTime.Now) < 0
+                      where DateTime.Compare(client.LastCommunicationTime.AddMinutes(ClientExpiryTimeoutMins), DateAndTime.Now) < 0
                       select client).ToList();
    foreach (var client2 in enumerable2)
    {
