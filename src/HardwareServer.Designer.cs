@@ -170,13 +170,13 @@ namespace GaldeLio.HardwareServiceCore5
             {
                 {
                     bool bFound = false;
-                    ClientConnectionInfo pClientConn1 = null;
+                    ClientConnectionInfo foundClient = null;
                     // First, find the client
                     foreach (var pClientConn in _srClients)
                     {
                         if (pClientConn.ClientHandle == Conversions.ToDouble(clientHandle))
                         {
-                            pClientConn1 = pClientConn;
+                            foundClient = pClientConn;
                             bFound = true;
                             break;
                         }
@@ -189,15 +189,15 @@ namespace GaldeLio.HardwareServiceCore5
 
                         // Remove any subscriptions they may have had
                         // and turn off our device and line change monitoring
-                        pClientConn1.ClearSubscriptions();
+                        foundClient.ClearSubscriptions();
 
                         // If they have a heartbeat line, unset it
-                        if (pClientConn1.HeartbeatLine != null) // Disable it
+                        if (foundClient.HeartbeatLine != null) // Disable it
                         {
-                            UnsetHeartbeatLine(pClientConn1.ClientHandle, pClientConn1.HeartbeatLine.ServerDeviceIndex, pClientConn1.HeartbeatLine.DeviceLineIndex);
+                            UnsetHeartbeatLine(foundClient.ClientHandle, foundClient.HeartbeatLine.ServerDeviceIndex, foundClient.HeartbeatLine.DeviceLineIndex);
                         }
 
-                        _srClients.Remove(pClientConn1);
+                        _srClients.Remove(foundClient);
                     }
                     else
                     {
@@ -207,20 +207,20 @@ namespace GaldeLio.HardwareServiceCore5
                     }
 
                     // Update last comms time before logging it
-                    pClientConn1.LastCommunicationTime = DateTime.Now;
+                    foundClient.LastCommunicationTime = DateTime.Now;
 
                     // Log the event
-                    AddServerLogEntry(ref pClientConn1, string.Format("{0}: Unregistered", pClientConn1.TheirConnectionReference), HardwareServerLogEntry.StatusEnum.OK);
+                    AddServerLogEntry(ref foundClient, string.Format("{0}: Unregistered", foundClient.TheirConnectionReference), HardwareServerLogEntry.StatusEnum.OK);
 
                     // Tell any consumers about the event
                     if (ClientUnregisteredEvent != null)
                     {
-                        System.Net.IPEndPoint endpoint = pClientConn1.IPEndpoint;
-                        int handle = (int)pClientConn1.ClientHandle;
+                        System.Net.IPEndPoint endpoint = foundClient.IPEndpoint;
+                        int handle = (int)foundClient.ClientHandle;
                         debugText = "";
                         var args = new HardwareRequestEventArgs(ref endpoint, ref handle, ref debugText);
-                        pClientConn1.ClientHandle = (UInt32)handle;
-                        pClientConn1.IPEndpoint = endpoint;
+                        foundClient.ClientHandle = (UInt32)handle;
+                        foundClient.IPEndpoint = endpoint;
                         ClientUnregisteredEvent(this, args);
                     }
                     return HardwareReturnCodeEnum.OK;

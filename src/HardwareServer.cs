@@ -186,11 +186,10 @@ namespace GaldeLio.HardwareServiceCore5
    lock (this)
    {
     client.LogEvents.Add(new HardwareServerLogEntry(text, status, null));
-    List<HardwareServerLogEntry> LogEvents = client.LogEvents;
     // The log is kept to the newest 200 entries by timestamp; each new entry re-sorts and trims
     // the whole list under the server lock.
     client.LogEvents = (
-     from c in LogEvents
+     from c in client.LogEvents
      orderby c.Timestamp descending
      select c).Take<HardwareServerLogEntry>(200).ToList<HardwareServerLogEntry>();
    }
@@ -201,10 +200,9 @@ namespace GaldeLio.HardwareServiceCore5
    lock (this)
    {
     this.LogEvents.Add(new HardwareServerLogEntry(text, status, client));
-    List<HardwareServerLogEntry> LogEvents = this.LogEvents;
     // Same 200-entry cap as the client log, applied to the server-wide log.
     this.LogEvents = (
-     from c in LogEvents
+     from c in this.LogEvents
      orderby c.Timestamp descending
      select c).Take<HardwareServerLogEntry>(200).ToList<HardwareServerLogEntry>();
    }
@@ -228,27 +226,27 @@ namespace GaldeLio.HardwareServiceCore5
      int lastIndex = this.mClients.Count - 1;
      for (int index = 0; index <= lastIndex; index++)
      {
-      List<HardwareEvent> events2;
+      List<HardwareEvent> clientEvents;
       if (this.mClients[index].SubscribesToMonitoring)
       {
-       events2 = source;
+       clientEvents = source;
       }
       else
       {
        // Non-monitoring clients get only Client broadcasts; the Monitoring clause can never be
        // true in this branch because SubscribesToMonitoring is already false here.
-       events2 = (from ev in source
-                  where ev.BroadcastType == HardwareEvent.BroadcastTypeEnum.Client || (ev.BroadcastType == HardwareEvent.BroadcastTypeEnum.Monitoring && this.mClients[index].SubscribesToMonitoring)
-                  select ev).ToList<HardwareEvent>();
+       clientEvents = (from ev in source
+                       where ev.BroadcastType == HardwareEvent.BroadcastTypeEnum.Client || (ev.BroadcastType == HardwareEvent.BroadcastTypeEnum.Monitoring && this.mClients[index].SubscribesToMonitoring)
+                       select ev).ToList<HardwareEvent>();
       }
-      if ((from ev in events2
+      if ((from ev in clientEvents
            select ev).FirstOrDefault<HardwareEvent>() != null)
       {
        try
        {
-        string text = "Sending " + Conversions.ToString(events2.Count) + " events to " + this.mClients[index].IPEndpoint.Address.ToString() + ":" + this.mClients[index].IPEndpoint.Port.ToString() + " ClientKey:" + this.mClients[index].ClientIdKey;
+        string text = "Sending " + Conversions.ToString(clientEvents.Count) + " events to " + this.mClients[index].IPEndpoint.Address.ToString() + ":" + this.mClients[index].IPEndpoint.Port.ToString() + " ClientKey:" + this.mClients[index].ClientIdKey;
         ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
-        this.mClients[index].Callback().HardwareEvents(this.mClients[index].ClientIdKey, events2);
+        this.mClients[index].Callback().HardwareEvents(this.mClients[index].ClientIdKey, clientEvents);
         // The last communication time is refreshed only after a successful send, so a client that
         // keeps failing reaches the 2.5-minute timeout in CheckClientsAlive.
         this.mClients[index].LastCommunicationTime = DateTime.Now;
@@ -315,8 +313,8 @@ namespace GaldeLio.HardwareServiceCore5
     catch (Exception except)
     {
      ProjectData.SetProjectError(except);
-     string text2 = "Error updating clients: " + except.Message + ":" + except.StackTrace;
-     ___BRDebug.Append(ref text2, DebugMode.Maximum, DebugIndent.None);
+     string text = "Error updating clients: " + except.Message + ":" + except.StackTrace;
+     ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
      ProjectData.ClearProjectError();
     }
    }
@@ -358,7 +356,7 @@ namespace GaldeLio.HardwareServiceCore5
   /// </summary>
   public bool StopServer()
   {
-   bool StopServer;
+   bool stopped;
    ___BRDebug.EnterMethod();
    try
    {
@@ -405,16 +403,14 @@ namespace GaldeLio.HardwareServiceCore5
      text = "Closing service...";
      ___BRDebug.Append(ref text, DebugMode.Normal, DebugIndent.None);
      mServiceHost?.Close();
-     bool result = true;
-     StopServer = result;
+     stopped = true;
     }
     catch (Exception exc)
     {
      ProjectData.SetProjectError(exc);
      text = "Error stopping server: " + exc.Message + ", StackTrace: " + exc.StackTrace;
      ___BRDebug.Append(ref text, DebugMode.Normal, DebugIndent.None);
-     bool result = false;
-     StopServer = result;
+     stopped = false;
      ProjectData.ClearProjectError();
     }
    }
@@ -424,7 +420,7 @@ namespace GaldeLio.HardwareServiceCore5
     Log.CloseAndFlush();
    }
    ___BRDebug.ExitMethod();
-   return StopServer;
+   return stopped;
   }
 
   /// <summary>
@@ -517,12 +513,12 @@ namespace GaldeLio.HardwareServiceCore5
    this.mBadClients.Clear();
    // The list is materialized before removing so _srClients is not changed while it is being
    // enumerated.
-   var enumerable2 = (from client in _srClients
-                      where DateTime.Compare(client.LastCommunicationTime.AddMinutes(ClientExpiryTimeoutMins), DateAndTime.Now) < 0
-                      select client).ToList();
-   foreach (var client2 in enumerable2)
+   var silentHttpClients = (from client in _srClients
+                            where DateTime.Compare(client.LastCommunicationTime.AddMinutes(ClientExpiryTimeoutMins), DateAndTime.Now) < 0
+                            select client).ToList();
+   foreach (var httpClient in silentHttpClients)
    {
-    _srClients.Remove(client2);
+    _srClients.Remove(httpClient);
    }
   }
 
@@ -532,39 +528,39 @@ namespace GaldeLio.HardwareServiceCore5
   /// </summary>
   public HardwareReturnCodeEnum Ping(uint ClientHandle)
   {
-   HardwareReturnCodeEnum OKCheck;
+   HardwareReturnCodeEnum result;
    try
    {
-    var ClientRegistered = false;
-    foreach (var current in from x in this.mClients
-                            where (ulong)x.ClientHandle == ClientHandle
-                            select x)
+    var registered = false;
+    foreach (var client in from x in this.mClients
+                           where x.ClientHandle == ClientHandle
+                           select x)
     {
-     current.LastCommunicationTime = DateAndTime.Now;
-     ClientRegistered = true;
+     client.LastCommunicationTime = DateAndTime.Now;
+     registered = true;
      break;
     }
-    if (!ClientRegistered)
+    if (!registered)
     {
-     foreach (var current2 in from x in this._srClients
-                              where (ulong)x.ClientHandle == ClientHandle
-                              select x)
+     foreach (var client in from x in this._srClients
+                            where x.ClientHandle == ClientHandle
+                            select x)
      {
-      current2.LastCommunicationTime = DateAndTime.Now;
+      client.LastCommunicationTime = DateAndTime.Now;
       break;
      }
     }
-    OKCheck = HardwareReturnCodeEnum.OK;
+    result = HardwareReturnCodeEnum.OK;
    }
    catch (Exception ex)
    {
     ProjectData.SetProjectError(ex);
     var text = "Error in incoming Ping request: " + ex.Message;
     ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
-    OKCheck = HardwareReturnCodeEnum.CommunicationError;
+    result = HardwareReturnCodeEnum.CommunicationError;
     ProjectData.ClearProjectError();
    }
-   return OKCheck;
+   return result;
   }
  }
 }
