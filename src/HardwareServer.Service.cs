@@ -9,7 +9,6 @@ using System.Threading;
 using GaldeLio.Common5;
 using Microsoft.Owin.Hosting;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 using Newtonsoft.Json;
 using Owin;
 using Serilog;
@@ -162,10 +161,8 @@ namespace GaldeLio.HardwareServiceCore5
             }
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
                 text = "Error starting server: " + ex.Message;
                 ___BRDebug.ExitMethod(ref text);
-                ProjectData.ClearProjectError();
                 return false;
             }
         }

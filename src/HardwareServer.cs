@@ -255,7 +255,6 @@ namespace GaldeLio.HardwareServiceCore5
        }
        catch (Exception ex)
        {
-        ProjectData.SetProjectError(ex);
         string text = "Error sending events to " + this.mClients[index].IPEndpoint.Address.ToString() + " : " + ex.Message;
         ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
         ClientCommunicationErrorEventHandler clientCommunicationErrorEvent = this.ClientCommunicationErrorEvent;
@@ -296,7 +295,6 @@ namespace GaldeLio.HardwareServiceCore5
         {
          this.mBadClients.Add(this.mClients[index]);
         }
-        ProjectData.ClearProjectError();
        }
       }
      }
@@ -312,10 +310,8 @@ namespace GaldeLio.HardwareServiceCore5
     }
     catch (Exception except)
     {
-     ProjectData.SetProjectError(except);
      string text = "Error updating clients: " + except.Message + ":" + except.StackTrace;
      ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
-     ProjectData.ClearProjectError();
     }
    }
   }
@@ -391,10 +387,8 @@ namespace GaldeLio.HardwareServiceCore5
       }
       catch (Exception exception)
       {
-       ProjectData.SetProjectError(exception);
        text = "Error informing client of termination: " + exception.Message;
        ___BRDebug.Append(ref text, DebugMode.Normal, DebugIndent.None);
-       ProjectData.ClearProjectError();
       }
      }
      mClients?.Clear();
@@ -407,11 +401,9 @@ namespace GaldeLio.HardwareServiceCore5
     }
     catch (Exception exc)
     {
-     ProjectData.SetProjectError(exc);
      text = "Error stopping server: " + exc.Message + ", StackTrace: " + exc.StackTrace;
      ___BRDebug.Append(ref text, DebugMode.Normal, DebugIndent.None);
      stopped = false;
-     ProjectData.ClearProjectError();
     }
    }
    finally
@@ -455,19 +447,15 @@ namespace GaldeLio.HardwareServiceCore5
         // Abort is ignored.
         callback.Close();
        }
-       catch (Exception closeError)
+       catch (Exception)
        {
-        ProjectData.SetProjectError(closeError);
         try
         {
          callback.Abort();
         }
-        catch (Exception abortError)
+        catch (Exception)
         {
-         ProjectData.SetProjectError(abortError);
-         ProjectData.ClearProjectError();
         }
-        ProjectData.ClearProjectError();
        }
       }
       text = "Client callback aborted";
@@ -475,10 +463,8 @@ namespace GaldeLio.HardwareServiceCore5
      }
      catch (Exception ex)
      {
-      ProjectData.SetProjectError(ex);
       text = "Error aborting client callback: " + ex.Message;
       ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
-      ProjectData.ClearProjectError();
      }
      if (c.HeartbeatLine != null)
      {
@@ -554,11 +540,9 @@ namespace GaldeLio.HardwareServiceCore5
    }
    catch (Exception ex)
    {
-    ProjectData.SetProjectError(ex);
     var text = "Error in incoming Ping request: " + ex.Message;
     ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
     result = HardwareReturnCodeEnum.CommunicationError;
-    ProjectData.ClearProjectError();
    }
    return result;
   }
