@@ -275,21 +275,13 @@ namespace GaldeLio.HardwareServiceCore5
         // A failing client is added to mBadClients only once, even if several sends fail before
         // CheckClientsAlive runs.
         var alreadyBad = false;
-        var enumerator = this.mBadClients.GetEnumerator();
-        try
+        foreach (var badClient in this.mBadClients)
         {
-         while (enumerator.MoveNext())
+         if (badClient.Equals(this.mClients[index]))
          {
-          if (enumerator.Current.Equals(this.mClients[index]))
-          {
-           alreadyBad = true;
-           break;
-          }
+          alreadyBad = true;
+          break;
          }
-        }
-        finally
-        {
-         enumerator.Dispose();
         }
         if (!alreadyBad)
         {
@@ -426,74 +418,65 @@ namespace GaldeLio.HardwareServiceCore5
    mBadClients.AddRange((from c in mClients
                          where (c != null) && (DateTime.Compare(c.LastCommunicationTime.AddMinutes(ClientExpiryTimeoutMins), DateAndTime.Now) < 0) && !mBadClients.Contains(c)
                          select c));
-   var enumerator2 = mBadClients.GetEnumerator();
-   try
+   foreach (var c in mBadClients)
    {
-    while (enumerator2.MoveNext())
+    var text = "Client timeout: " + c.IPEndpoint.Address.ToString();
+    ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
+    try
     {
-     var c = enumerator2.Current;
-     var text = "Client timeout: " + c.IPEndpoint.Address.ToString();
+     text = "Aborting client callback";
      ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
-     try
+     var callback = (System.ServiceModel.ICommunicationObject)c.Callback();
+     if (callback != null)
      {
-      text = "Aborting client callback";
-      ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
-      var callback = (System.ServiceModel.ICommunicationObject)c.Callback();
-      if (callback != null)
+      try
+      {
+       // Close is tried first; Abort is the fallback for a faulted channel, and any error from
+       // Abort is ignored.
+       callback.Close();
+      }
+      catch (Exception)
       {
        try
        {
-        // Close is tried first; Abort is the fallback for a faulted channel, and any error from
-        // Abort is ignored.
-        callback.Close();
+        callback.Abort();
        }
        catch (Exception)
        {
-        try
-        {
-         callback.Abort();
-        }
-        catch (Exception)
-        {
-        }
        }
       }
-      text = "Client callback aborted";
-      ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
      }
-     catch (Exception ex)
-     {
-      text = "Error aborting client callback: " + ex.Message;
-      ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
-     }
-     if (c.HeartbeatLine != null)
-     {
-      text = "Unsetting client heartbeat line";
-      ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
-      // The client's heartbeat line is released so that it does not stay set after the client has
-      // gone.
-      UnsetHeartbeatLine(c.ClientHandle, c.HeartbeatLine.ServerDeviceIndex, c.HeartbeatLine.DeviceLineIndex);
-     }
-     // The bad-client list is the one being enumerated, so removing from mClients here is safe
-     // during the loop.
-     this.mClients.Remove(c);
-     ClientTimedOutEventHandler clientTimedOutEvent = this.ClientTimedOutEvent;
-     if (clientTimedOutEvent != null)
-     {
-      var sender = this;
-      IPEndPoint remoteEndpoint = c.IPEndpoint;
-      var deviceClientHandle = checked((int)c.ClientHandle);
-      text = "";
-      var e = new HardwareRequestEventArgs(ref remoteEndpoint, ref deviceClientHandle, ref text);
-      c.ClientHandle = checked((uint)deviceClientHandle);
-      c.IPEndpoint = remoteEndpoint;
-      clientTimedOutEvent(ref sender, e);
-     }
+     text = "Client callback aborted";
+     ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
     }
-   }
-   finally
-   {
-    enumerator2.Dispose();
+    catch (Exception ex)
+    {
+     text = "Error aborting client callback: " + ex.Message;
+     ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
+    }
+    if (c.HeartbeatLine != null)
+    {
+     text = "Unsetting client heartbeat line";
+     ___BRDebug.Append(ref text, DebugMode.Maximum, DebugIndent.None);
+     // The client's heartbeat line is released so that it does not stay set after the client has
+     // gone.
+     UnsetHeartbeatLine(c.ClientHandle, c.HeartbeatLine.ServerDeviceIndex, c.HeartbeatLine.DeviceLineIndex);
+    }
+    // The bad-client list is the one being enumerated, so removing from mClients here is safe
+    // during the loop.
+    this.mClients.Remove(c);
+    ClientTimedOutEventHandler clientTimedOutEvent = this.ClientTimedOutEvent;
+    if (clientTimedOutEvent != null)
+    {
+     var sender = this;
+     IPEndPoint remoteEndpoint = c.IPEndpoint;
+     var deviceClientHandle = checked((int)c.ClientHandle);
+     text = "";
+     var e = new HardwareRequestEventArgs(ref remoteEndpoint, ref deviceClientHandle, ref text);
+     c.ClientHandle = checked((uint)deviceClientHandle);
+     c.IPEndpoint = remoteEndpoint;
+     clientTimedOutEvent(ref sender, e);
+    }
    }
    // The list is cleared so a client removed here is not processed again on the next check.
    this.mBadClients.Clear();
