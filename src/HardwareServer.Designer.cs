@@ -88,8 +88,8 @@ namespace GaldeLio.HardwareServiceCore5
                     }
 
                     // Assign our client handle, based on the lowest unallocated
-                    var allocatedHandles = mClients.Select(m => m).ToList();
-                    allocatedHandles.AddRange(_srClients.Select(s => s));
+                    var allocatedHandles = mClients.ToList();
+                    allocatedHandles.AddRange(_srClients);
                     var handleList = allocatedHandles.Select(c => c.ClientHandle).OrderBy(x => x);
 
                     for (int i = 1; i <= 256; i += 1) // Clients are expected to know they can't be 0 but we program defensively too              
@@ -334,7 +334,7 @@ namespace GaldeLio.HardwareServiceCore5
                 return HardwareLineStateEnum.Invalid;
             }
 
-            if (client.Subscriptions.Where(sub => sub.Item1 == deviceReference).FirstOrDefault() is null == true)
+            if (client.Subscriptions.Where(sub => sub.Item1 == deviceReference).FirstOrDefault() is null)
             {
                 return HardwareLineStateEnum.Invalid;
             }

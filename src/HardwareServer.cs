@@ -39,10 +39,10 @@ namespace GaldeLio.HardwareServiceCore5
       {
        sourceDevice = (from d in mConfig.Devices
                        where (d != null) && (d.Index == link.Device2Reference)
-                       select d).FirstOrDefault<DeviceBase>();
+                       select d).FirstOrDefault();
        targetDevice = (from d in mConfig.Devices
                        where (d != null) && (d.Index == link.Device1Reference)
-                       select d).FirstOrDefault<DeviceBase>();
+                       select d).FirstOrDefault();
        sourceLineIndex = link.Line2Reference;
        targetLineIndex = link.Line1Reference;
        found = true;
@@ -53,10 +53,10 @@ namespace GaldeLio.HardwareServiceCore5
       {
        sourceDevice = (from d in mConfig.Devices
                        where (d != null) && (d.Index == link.Device1Reference)
-                       select d).FirstOrDefault<DeviceBase>();
+                       select d).FirstOrDefault();
        targetDevice = (from d in mConfig.Devices
                        where (d != null) && (d.Index == link.Device2Reference)
-                       select d).FirstOrDefault<DeviceBase>();
+                       select d).FirstOrDefault();
        sourceLineIndex = link.Line1Reference;
        targetLineIndex = link.Line2Reference;
        found = true;
@@ -67,10 +67,10 @@ namespace GaldeLio.HardwareServiceCore5
       {
        sourceLine = (from l in sourceDevice.Lines
                      where l.DeviceLineIndex == sourceLineIndex
-                     select l).FirstOrDefault<Line>();
+                     select l).FirstOrDefault();
        targetLine = (from l in targetDevice.Lines
                      where l.DeviceLineIndex == targetLineIndex
-                     select l).FirstOrDefault<Line>();
+                     select l).FirstOrDefault();
        if ((sourceLine != null) && (targetLine != null))
        {
         // A constrained link fires only while its activation line is Set; a missing activation
@@ -79,14 +79,14 @@ namespace GaldeLio.HardwareServiceCore5
         {
          DeviceBase deviceOnCondition = (from d in mConfig.Devices
                                          where (d != null) && (d.Index == link.ActivationDevice)
-                                         select d).FirstOrDefault<DeviceBase>();
+                                         select d).FirstOrDefault();
          if (deviceOnCondition == null)
          {
           continue;
          }
          Line lineOnCondition = (from l in deviceOnCondition.Lines
                                  where l.DeviceLineIndex == link.ActivationLine
-                                 select l).FirstOrDefault<Line>();
+                                 select l).FirstOrDefault();
          if ((lineOnCondition == null) || (lineOnCondition.State != HardwareLineStateEnum.Set))
          {
           continue;
@@ -191,7 +191,7 @@ namespace GaldeLio.HardwareServiceCore5
     client.LogEvents = (
      from c in client.LogEvents
      orderby c.Timestamp descending
-     select c).Take<HardwareServerLogEntry>(200).ToList<HardwareServerLogEntry>();
+     select c).Take(200).ToList();
    }
   }
 
@@ -204,7 +204,7 @@ namespace GaldeLio.HardwareServiceCore5
     this.LogEvents = (
      from c in this.LogEvents
      orderby c.Timestamp descending
-     select c).Take<HardwareServerLogEntry>(200).ToList<HardwareServerLogEntry>();
+     select c).Take(200).ToList();
    }
   }
 
@@ -214,8 +214,7 @@ namespace GaldeLio.HardwareServiceCore5
   /// </summary>
   private void UpdateClients(ref List<HardwareEvent> events)
   {
-   if ((events != null) && ((from ev in events
-                             select ev).FirstOrDefault<HardwareEvent>() != null))
+   if ((events != null) && (events.FirstOrDefault() != null))
    {
     try
     {
@@ -237,10 +236,9 @@ namespace GaldeLio.HardwareServiceCore5
        // true in this branch because SubscribesToMonitoring is already false here.
        clientEvents = (from ev in source
                        where ev.BroadcastType == HardwareEvent.BroadcastTypeEnum.Client || (ev.BroadcastType == HardwareEvent.BroadcastTypeEnum.Monitoring && this.mClients[index].SubscribesToMonitoring)
-                       select ev).ToList<HardwareEvent>();
+                       select ev).ToList();
       }
-      if ((from ev in clientEvents
-           select ev).FirstOrDefault<HardwareEvent>() != null)
+      if (clientEvents.FirstOrDefault() != null)
       {
        try
        {
@@ -297,7 +295,7 @@ namespace GaldeLio.HardwareServiceCore5
      {
       // Each SignalR group is named by its device index in invariant form, so subscribers only get
       // events for the devices they joined.
-      hub.Clients.Group(ModGeneral.ToInvariantString(group.deviceReference), new string[0]).HardwareEvents("", group.Group.ToList<HardwareEvent>());
+      hub.Clients.Group(ModGeneral.ToInvariantString(group.deviceReference)).HardwareEvents("", group.Group.ToList());
      }
     }
     catch (Exception except)
